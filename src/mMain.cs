@@ -204,7 +204,8 @@ namespace AlphaVSS_Demo
                 sBackupDestFile = Path.Combine(sDestFolder, Path.GetFileName(sFilename));
                 Console.WriteLine("Copying file using API Routines.");
                 Console.WriteLine();
-                CopyFileEx(ref sSnapshotFilename, ref sBackupDestFile, m_oCPR, 0, 0, 0);
+                if (CopyFileEx(ref sSnapshotFilename, ref sBackupDestFile, m_oCPR, 0, 0, 0) == 0)
+                    throw new System.ComponentModel.Win32Exception();
 
 
                 Console.WriteLine();

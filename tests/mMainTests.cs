@@ -53,11 +53,23 @@ namespace AlphaVSS_Demo.Tests
             Assert.Empty(aCopy);
         }
 
-        // Joins mMain.PerformVSSCopy and CopyProgressRoutine as Main does, and copies a file of these bytes.
-        private static string PerformVSSCopy(byte[] aData, out byte[] aCopy)
+        [Fact]
+        public void ShadowCopyIntoAMissingFolderReportsNoSuccess()
+        {
+            byte[] aCopy;
+            string sOutput = PerformVSSCopy(new byte[1000], out aCopy, "missing");
+            Assert.Null(aCopy);
+            Assert.Contains("Copying file using API Routines.", sOutput);
+            Assert.DoesNotContain("Done !", sOutput);
+        }
+
+        // Joins mMain.PerformVSSCopy and CopyProgressRoutine as Main does, and copies a file of these bytes
+        // into the folder "copy", or into sDestName beside it; aCopy is null when no copy is there.
+        private static string PerformVSSCopy(byte[] aData, out byte[] aCopy, string sDestName = "copy")
         {
             string sFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            string sDestFolder = Directory.CreateDirectory(Path.Combine(sFolder, "copy")).FullName;
+            string sDestFolder = Path.Combine(sFolder, sDestName);
+            Directory.CreateDirectory(Path.Combine(sFolder, "copy"));
             string sSource = Path.Combine(sFolder, "in-use.bin");
             File.WriteAllBytes(sSource, aData);
 
@@ -77,7 +89,8 @@ namespace AlphaVSS_Demo.Tests
             {
                 Console.SetOut(oConsole);
             }
-            aCopy = File.ReadAllBytes(Path.Combine(sDestFolder, "in-use.bin"));
+            string sCopy = Path.Combine(sDestFolder, "in-use.bin");
+            aCopy = File.Exists(sCopy) ? File.ReadAllBytes(sCopy) : null;
             Directory.Delete(sFolder, true);
             return oOutput.ToString();
         }
