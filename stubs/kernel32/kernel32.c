@@ -60,11 +60,11 @@ int CopyFileEx(char *existing_file_name, char *new_file_name, progress_routine p
         }
         ok = ok && n == 0;
     }
-    int error = same ? 32 : errno == EACCES || errno == EPERM || errno == EROFS ? 5 : errno;
     if (destination >= 0)
         ok = close(destination) == 0 && ok;
     if (source >= 0)
         close(source);
-    errno = ok ? 0 : error;
+    if (!ok)
+        errno = same ? 32 : errno == EACCES || errno == EPERM || errno == EROFS ? 5 : errno;
     return ok;
 }
