@@ -130,8 +130,6 @@ namespace AlphaVSS_Demo
 
         private static long CopyProgressRoutine(long totalFileSize, long totalBytesTransferred, long streamSize, long streamBytesTransferred, int dwStreamNumber, int dwCallbackReason, int hSourceFile, int hDestinationFile, int lpData)
         {
-            long functionReturnValue = default(long);
-
             double lPercent;
             lPercent = 100;
             if (totalFileSize != 0)
@@ -142,7 +140,7 @@ namespace AlphaVSS_Demo
                  + " [" + Strings.Format(lPercent, "0.0") + "%]");
 
 
-            return functionReturnValue;
+            return 0;
         }
 
         private static void PerformVSSCopy(string sFilename, string sDestFolder)
